@@ -15,8 +15,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
         [STAThread]
         private static void Main()
         {
-            // The setup tool must sit beside this exe; the form later starts it by bare name,
-            // which resolves against the working directory, not this folder.
+            // The setup tool must sit beside this exe; the form later starts it from this folder.
             var setupExe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LibrarySetupExeName);
 
             if (!File.Exists(setupExe))

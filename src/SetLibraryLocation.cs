@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using VALNEVIK.Huxley.LibraryChanger.Properties;
 using Properties = VALNEVIK.Huxley.LibraryChanger.Properties;
@@ -109,7 +110,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
             // The setting places {0} as the folder and {1} as the service exe name, so the
             // argument order here must match the format string.
             var cmdLineParams = string.Format(Properties.Settings.Default.LibrarySetupCmdLineParams, path, Properties.Settings.Default.WindowsServiceExeName);
-            var processInfo = new ProcessStartInfo(Properties.Settings.Default.LibrarySetupExeName, cmdLineParams);
+            var processInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), Properties.Settings.Default.LibrarySetupExeName), cmdLineParams);
 
             try
             {
