@@ -260,7 +260,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
                 return false;
             }
 
-            if (new Uri(rootPath).IsUnc)
+            if (Uri.TryCreate(rootPath, UriKind.Absolute, out var uri) && uri.IsUnc)
             {
                 return true;
             }
