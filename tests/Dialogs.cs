@@ -44,8 +44,7 @@ namespace VALNEVIK.Huxley.LibraryChanger.Tests
         public static Action<Form> Press(string button, Action<Form> before = null) => form =>
         {
             before?.Invoke(form);
-            var buttons = (Button[])form.GetType().GetField("buttons", Private)?.GetValue(form) ?? form.Controls.OfType<Button>().ToArray();
-            buttons.First(b => b.Text == button).PerformClick();
+            form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
         };
 
         public void Dispose() => _timer.Dispose();
