@@ -32,7 +32,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
         private Button btnCancel;
         private Label lblDialogDescription;
         private Label lblDialogDescription2;
-        private static readonly Func<string, string, bool> _startsWith = (p, s) => p.StartsWith(s, StringComparison.OrdinalIgnoreCase);
+        private static readonly Func<string, string, bool> _startsWith = (p, s) => p.Equals(s, StringComparison.OrdinalIgnoreCase) || p.StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         private static readonly Func<string, string, bool> _equals = (p, s) => p.Equals(s, StringComparison.OrdinalIgnoreCase);
         /// <summary>
         /// System folders the library may not go in. _startsWith entries also reject every
@@ -114,18 +114,20 @@ namespace VALNEVIK.Huxley.LibraryChanger
 
             try
             {
-                var proc = Process.Start(processInfo);
-                // Blocks the UI thread until the setup tool exits. Exit code 0 is the only result
-                // treated as success, and only then does the form close.
-                proc.WaitForExit();
-                if (proc.ExitCode == 0)
+                using (var proc = Process.Start(processInfo))
                 {
-                    MessageBox.Show(Properties.Resources.SuccessMsgBoxText, Properties.Resources.SuccessMsgBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    Close();
-                }
-                else
-                {
-                    MessageBox.Show(string.Format(Properties.Resources.ErrorMsgBoxText, Environment.NewLine), Properties.Resources.ErrorMsgBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    // Blocks the UI thread until the setup tool exits. Exit code 0 is the only result
+                    // treated as success, and only then does the form close.
+                    proc.WaitForExit();
+                    if (proc.ExitCode == 0)
+                    {
+                        MessageBox.Show(Properties.Resources.SuccessMsgBoxText, Properties.Resources.SuccessMsgBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        Close();
+                    }
+                    else
+                    {
+                        MessageBox.Show(string.Format(Properties.Resources.ErrorMsgBoxText, Environment.NewLine), Properties.Resources.ErrorMsgBoxCaption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 }
 
             }
@@ -212,20 +214,21 @@ namespace VALNEVIK.Huxley.LibraryChanger
         /// </summary>
         private string GetFolderPath(string sourcePath, string dialogText)
         {
-            var folderDialog = new FolderBrowserDialog
+            using (var folderDialog = new FolderBrowserDialog
             {
                 // This is the constant displayed on the dialog box
                 Description = dialogText,
                 // This is the initialised location
                 SelectedPath = sourcePath,
-            };
-
-            if (folderDialog.ShowDialog(this) != DialogResult.OK)
+            })
             {
-                return sourcePath;
-            }
+                if (folderDialog.ShowDialog(this) != DialogResult.OK)
+                {
+                    return sourcePath;
+                }
 
-            return folderDialog.SelectedPath;
+                return folderDialog.SelectedPath;
+            }
         }
 
         private static bool IsSystemPath(string rootPath)
