@@ -32,7 +32,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
         private Button btnCancel;
         private Label lblDialogDescription;
         private Label lblDialogDescription2;
-        private static readonly Func<string, string, bool> _startsWith = (p, s) => p.Equals(s, StringComparison.OrdinalIgnoreCase) || p.StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        private static readonly Func<string, string, bool> _startsWith = (p, s) => _equals(p, s) || p.StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         private static readonly Func<string, string, bool> _equals = (p, s) => p.Equals(s, StringComparison.OrdinalIgnoreCase);
         /// <summary>
         /// System folders the library may not go in. _startsWith entries also reject every
