@@ -26,7 +26,7 @@ namespace VALNEVIK.Huxley.LibraryChanger
 
             // Ends without showing the form unless the user presses OK on the warning.
             if (MessageBox.Show(
-                    string.Format($"IMPORTANT:{Environment.NewLine}     * Close all applications, including AccountRight.{Environment.NewLine}     * The new library location you select must be on a local drive."),
+                    $"IMPORTANT:{Environment.NewLine}     * Close all applications, including AccountRight.{Environment.NewLine}     * The new library location you select must be on a local drive.",
                     @"Before you begin", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
             {
                 return;
