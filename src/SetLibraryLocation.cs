@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using VALNEVIK.Huxley.LibraryChanger.Properties;
-using Properties = VALNEVIK.Huxley.LibraryChanger.Properties;
 
 namespace VALNEVIK.Huxley.LibraryChanger
 {
